@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObleTo.Tests;
 
-/// <summary>The stand-ins, started once in-process on 127.0.0.1; user folders point at a temp folder.</summary>
+/// <summary>The stand-ins, started once in-process; the user folders point at a temp folder.</summary>
 static class Stand
 {
     public static readonly string WebRoot = Directory.CreateTempSubdirectory().FullName;

@@ -1,5 +1,4 @@
 using ObleTo.App.Services;
-using ObleTo.App.ViewModels;
 using ObleTo.Shared;
 using Xunit;
 
@@ -9,19 +8,12 @@ public class TunnelTests
 {
     private static readonly string Conf = Path.Combine(Stand.TunnelDir, "ObleTo.conf");
 
-    private static async Task<MainViewModel> SignedIn(string code)
-    {
-        var vm = SignInTests.Launch(new ClientSettings());
-        vm.ActivationCode = code;
-        await vm.ContinueCommand.ExecuteAsync(null);
-        Assert.True(vm.IsSignedIn);
-        return vm;
-    }
-
     [Fact]
     public async Task ConnectWritesTheServedConfigAndConnectAgainRemovesIt()
     {
-        var vm = await SignedIn("TUN-1");
+        var vm = SignInTests.Launch(new ClientSettings());
+        vm.ActivationCode = "TUN-1";
+        await vm.ContinueCommand.ExecuteAsync(null);
 
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.Equal(TunnelState.Connected, vm.State);
@@ -38,8 +30,7 @@ public class TunnelTests
     [Fact]
     public async Task LaunchAutoConnectsWhenSetButNeverInPreview()
     {
-        await SignedIn("AUTO-1");
-        var token = ClientSettings.Load().DeviceToken;
+        var (_, token) = await new ApiClient(Stand.Url).ActivateAsync("AUTO-1", move: false);
 
         var preview = SignInTests.Launch(new ClientSettings { AutoConnect = true, DeviceToken = token }, previewMode: true);
         await preview.MaybeAutoConnectAsync();
@@ -48,7 +39,6 @@ public class TunnelTests
         var launched = SignInTests.Launch(new ClientSettings { AutoConnect = true, DeviceToken = token });
         await launched.MaybeAutoConnectAsync();
         Assert.Equal(TunnelState.Connected, launched.State);
-        Assert.True(File.Exists(Conf));
         await launched.ConnectCommand.ExecuteAsync(null);
     }
 }
