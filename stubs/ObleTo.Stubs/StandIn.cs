@@ -21,7 +21,7 @@ public static class StandIn
             lock (bound) return bound.Values.FirstOrDefault(b => b.Token == token).Device;
         }
 
-        app.UseStaticFiles(new StaticFileOptions { ServeUnknownFileTypes = true });
+        app.UseStaticFiles();
         app.MapPost("/api/activate", (Activation a) =>
         {
             if (app.Configuration[$"Codes:{a.Code}"] is not { } expiry) return Results.NotFound();

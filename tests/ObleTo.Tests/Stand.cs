@@ -7,7 +7,7 @@ using Xunit;
 namespace ObleTo.Tests;
 
 /// <summary>The stand-ins, started once in-process; the user folders point at a temp folder.</summary>
-static class Stand
+internal static class Stand
 {
     public static readonly string WebRoot = Directory.CreateTempSubdirectory().FullName;
     public static readonly string TunnelDir = Directory.CreateTempSubdirectory().FullName;
