@@ -31,7 +31,7 @@ public partial class App : Application
         catch
         {
             // Never block the app from starting because of a
-            // bug in the activation path.
+            // bug in loading settings or arming crash reporting.
         }
 
         // Single-instance gate. If another copy is running, signal it
